@@ -1,0 +1,98 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.IO;
+
+namespace FirmwareUtilities.TSR2
+{
+    public class TSR2FirmwareReader
+    {
+        private const int offsetCRC32 = 0;
+        private const int offsetDeviceType = 1;
+        private const int offsetVersionMother = 2;
+        private const int offsetVersionDaughter = 3;
+        private const int offsetLengthMother = 4;
+        private const int offsetLengthDaughter = 5;
+        private const int offsetImageMother = 6;
+        private int offsetImageDaughter = 0;
+        public string AdcType;
+
+        /// <summary>
+        /// The fully qualified filename to read image from.
+        /// </summary>
+        public string Filename
+        {
+            get;
+            set;
+        }
+        public Stream IHEXMotherStream
+        {
+            get
+            {
+                return new MemoryStream(Encoding.Default.GetBytes(_ihexstringMother));
+            }
+        }
+        public Stream IHEXDaugherStream
+        {
+            get
+            {
+                return new MemoryStream(Encoding.Default.GetBytes(_ihexstringDaughter));
+            }
+        }
+        private ushort crc16;
+        private string _ihexstringMother;
+        private string _ihexstringDaughter;
+
+        /// <summary>
+        /// Main constructor.
+        /// </summary>
+        public TSR2FirmwareReader()
+        {
+        }
+
+        /// <summary>
+        /// Parses the image file and returns true if valid.
+        /// </summary>
+        /// <returns></returns>
+        public bool ReadFile()
+        {
+            //read the file
+            StreamReader streamReader = new StreamReader(this.Filename);
+            string s = string.Empty;
+            int i = 0;
+            for (; i <= 1; i++)
+                s = streamReader.ReadLine();
+            AdcType = s;
+            for (; i <= 4; i++)
+                s = streamReader.ReadLine();
+            int Mother_i00Length = Int32.Parse(s);
+            char[] Mother_i00CharArray = new char[Mother_i00Length];
+            s = streamReader.ReadLine();
+            int dlength = Int32.Parse(s);
+            char[] Daughter_i00CharArray = new char[dlength];
+
+            streamReader.ReadBlock(Mother_i00CharArray, 0, Mother_i00Length);
+            streamReader.ReadBlock(Daughter_i00CharArray, 0, dlength);
+            
+            StringBuilder Mother_i00StringBuilder = new StringBuilder();
+            Mother_i00StringBuilder.Append(Mother_i00CharArray);
+            _ihexstringMother = Mother_i00StringBuilder.ToString();
+            StringBuilder Daugher_i00StringBuilder = new StringBuilder();
+            Daugher_i00StringBuilder.Append(Daughter_i00CharArray);
+            _ihexstringDaughter = Daugher_i00StringBuilder.ToString();
+            streamReader.Close();
+            //verify the file
+            return Verify();
+        }
+
+        /// <summary>
+        /// For now just returns true always.
+        /// </summary>
+        /// <returns></returns>
+        private Boolean Verify()
+        {
+            return true;
+        }
+
+    }
+}
