@@ -134,7 +134,7 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
                                 progBlock.SyncExecute();
                                 if (progBlock.ResponseStatus != CommandPacketBase.CommandStatus.Success)
                                 {
-                                    FirmwareUpdate.ShowError(null, showError, showErrorEx, string.Format("Firmware Update Error: {0}{1}Block address: 0x{2:X8}{3}Image: {4}{5}Error updating firmware", progBlock.StatusString, Environment.NewLine, blockBaseAddress, Environment.NewLine, imageNumber == 0 ? "lower" : "upper", Environment.NewLine));
+                                    FirmwareUpdate.ShowError(comm, showError, showErrorEx, string.Format("Firmware Update Error: {0}{1}Block address: 0x{2:X8}{3}Image: {4}{5}Error updating firmware", progBlock.StatusString, Environment.NewLine, blockBaseAddress, Environment.NewLine, imageNumber == 0 ? "lower" : "upper", Environment.NewLine));
 
                                     return false;
                                 }

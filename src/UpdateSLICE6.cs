@@ -127,6 +127,7 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
                         }
 
                         imageNumber = imageNumber + (int)BlockSize;
+                        blockBaseAddress += BlockSize;
                         double percent = 100.0d * ((double)fileReader.BaseStream.Position / (double)fileReader.BaseStream.Length);
                         FirmwareUpdate.UpdateProgress(comm, updateProgress, updateProgressEx, Convert.ToInt32(percent));
                     }

@@ -75,9 +75,6 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
                 if (Mother_readCount < 1)
                     break;
 
-                if (Mother_fileRemaining != Mother_fileLength)
-                    lowerAddress += (uint)Mother_readCount;
-
                 var programFile = new ProgramFirmwareUpdateBlock(comm)
                 {
                     BlockBaseAddress = lowerAddress,
@@ -112,6 +109,7 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
                 }
 
                 Mother_fileRemaining -= Mother_readCount;
+                lowerAddress += (uint)Mother_readCount;
                 double progress = 50.0d * ((double)Mother_i00srd.BaseStream.Position / (double)Mother_i00srd.BaseStream.Length);
                 FirmwareUpdate.UpdateProgress(comm, updateProgress, updateProgressEx, Convert.ToInt32(progress));
 
@@ -148,9 +146,6 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
                 if (Daughter_readCount < 1)
                     break;
 
-                if (Daughter_fileRemaining != Daughter_fileLength)
-                    upperAddress += (uint)Daughter_readCount;
-
                 var programFile = new ProgramFirmwareUpdateBlock(comm)
                 {
                     BlockBaseAddress = upperAddress,
@@ -185,6 +180,7 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
                 }
 
                 Daughter_fileRemaining -= Daughter_readCount;
+                upperAddress += (uint)Daughter_readCount;
                 double progress = 50.0d + (50.0d * ((double)Daughter_i00srd.BaseStream.Position / (double)Daughter_i00srd.BaseStream.Length));
                 FirmwareUpdate.UpdateProgress(comm, updateProgress, updateProgressEx, Convert.ToInt32(progress));
 

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using FirmwareUtilities.SLICE.FirmwareImageReaderWriter;
 using RALMEDEX.DASLib.Command;
 using RALMEDEX.DASLib.Command.SLICE;
+using RALMEDEX.DASLib.Communication;
 using RALMEDEX.DASLib.Service;
 using Xunit;
 using static FirmwareUtilities.Tests.Images;
@@ -87,6 +89,48 @@ namespace FirmwareUtilities.Tests
         }
 
         [Fact]
+        public void Slice6UnitGetsTheFileBlockByBlockFromAddressZero()
+        {
+            EthernetSlice6 unit = new EthernetSlice6 { BlockSize = 256 };
+            byte[] image = Bytes(640, 0);
+            string filename = TempFile("");
+            File.WriteAllBytes(filename, image);
+            List<int> progress = new List<int>();
+
+            Assert.True(FirmwareUpdate.UpdateFirmware(unit, filename, message => Assert.Fail(message), progress.Add));
+
+            List<ProgramFirmwareUpdateBlock> blocks = Blocks(unit);
+            Assert.Equal(new uint[] { 0, 256, 512 }, blocks.Select(b => b.BlockBaseAddress));
+            Assert.Equal(image.Take(256), blocks[0].Data);
+            Assert.Equal(image.Skip(256).Take(256), blocks[1].Data);
+            Assert.Equal(image.Skip(512), blocks[2].Data.Take(128));
+            Assert.Equal(100, progress.Last());
+        }
+
+        [Fact]
+        public void TsrAirUnitGetsEachChunkRightAfterTheOneBefore()
+        {
+            EthernetTSRAIR unit = new EthernetTSRAIR();
+            byte[] image = Enumerable.Range(0, 134).Select(i => (byte)('A' + i % 26)).ToArray();
+            string filename = TempFile("");
+            File.WriteAllBytes(filename, image);
+
+            Assert.True(FirmwareUpdate.UpdateFirmware(unit, filename, message => Assert.Fail(message), progress => { }));
+
+            List<ProgramFirmwareUpdateBlock> blocks = Blocks(unit);
+            int[] lengths = { 59, 59, 16 };
+            Assert.Equal(lengths.Length, blocks.Count);
+            int sent = 0;
+            for (int i = 0; i < blocks.Count; i++)
+            {
+                Assert.Equal(0x08000000u + (uint)sent, blocks[i].BlockBaseAddress);
+                Assert.Equal(image.Skip(sent).Take(lengths[i]), blocks[i].Data.Take(lengths[i]));
+                sent += lengths[i];
+            }
+            Assert.Equal(Crc(0xFFFF, image), unit.Commands.OfType<FinishFirmwareUpdate>().First().ImageCRC16);
+        }
+
+        [Fact]
         public void UnitOfNoKnownClassIsRefused()
         {
             List<string> errors = new List<string>();
@@ -110,8 +154,10 @@ namespace FirmwareUtilities.Tests
             errors.Clear();
             unit = new EthernetSlice { BlockSize = 16 };
             unit.SetAnswer(typeof(ProgramFirmwareUpdateBlock), CommandPacketBase.CommandStatus.BlockCheckSumError);
+            List<ICommunication> failedUnits = new List<ICommunication>();
 
-            Assert.False(FirmwareUpdate.UpdateFirmware(unit, SliceTestImage(), errors.Add, progress => { }));
+            Assert.False(FirmwareUpdate.UpdateFirmware(unit, SliceTestImage(), (comm, message) => { failedUnits.Add(comm); errors.Add(message); }, (comm, progress) => { }));
+            Assert.Same(unit, Assert.Single(failedUnits));
             Assert.StartsWith("Firmware Update Error: BlockCheckSumError", Assert.Single(errors));
             Assert.Contains("Block address: 0x00010000", errors[0]);
             Assert.Single(Blocks(unit));
