@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Hashing;
 
 namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
 {
@@ -135,6 +136,28 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
                     i11Bytes[i] = (byte)b[i];
                 }
             }
+        }
+        #endregion
+
+        #region Public Methods
+        /// <summary>
+        /// Writes the image in the layout FirmwareReader.ReadFile reads and closes the file.
+        /// </summary>
+        public void WriteFile()
+        {
+            Crc32 crc32 = new Crc32();
+            crc32.Append(sliceTypeBytes);
+            crc32.Append(versionBytes);
+            crc32.Append(i00Bytes);
+            crc32.Append(i11Bytes);
+            outputFileStream.WriteLine(crc32.GetCurrentHashAsUInt32());
+            outputFileStream.WriteLine(_slicetype);
+            outputFileStream.WriteLine(_version);
+            outputFileStream.WriteLine(i00String.Length);
+            outputFileStream.Write(i00String);
+            outputFileStream.WriteLine(i11String.Length);
+            outputFileStream.Write(i11String);
+            outputFileStream.Close();
         }
         #endregion
     }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using FirmwareUtilities.SLICE.FirmwareImageReaderWriter;
 
 namespace FirmwareUtilities.Tests
 {
@@ -35,11 +36,14 @@ namespace FirmwareUtilities.Tests
         }
 
         /// <summary>
-        /// A SLICE image in the layout FirmwareReader.ReadFile reads.
+        /// A SLICE image of type "SLICE", version "1.2.3", written by FirmwareWriter.
         /// </summary>
         public static string SliceImage(string i00, string i11)
         {
-            return TempFile("12345\nSLICE\n1.2.3\n" + i00.Length + "\n" + i00 + i11.Length + "\n" + i11);
+            string filename = TempFile("");
+            FirmwareWriter writer = new FirmwareWriter { Filename = filename, SLICEType = "SLICE", Version = "1.2.3", I00Filename = TempFile(i00), I11Filename = TempFile(i11) };
+            writer.WriteFile();
+            return filename;
         }
     }
 }

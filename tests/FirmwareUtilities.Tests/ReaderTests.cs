@@ -1,4 +1,6 @@
 using System.IO;
+using System.IO.Hashing;
+using System.Text;
 using FirmwareUtilities.SLICE.FirmwareImageReaderWriter;
 using Xunit;
 using static FirmwareUtilities.Tests.Images;
@@ -13,13 +15,13 @@ namespace FirmwareUtilities.Tests
         }
 
         [Fact]
-        public void ReadersSplitTheImageFiles()
+        public void ReadersSplitTheImageFilesTheWriterMakes()
         {
             string i00 = Record(0, 0x0000, Bytes(4, 1)) + Record(1, 0, new byte[0]);
             string i11 = Record(0, 0x0010, Bytes(4, 9)) + Record(1, 0, new byte[0]);
             FirmwareReader sliceReader = new FirmwareReader { Filename = SliceImage(i00, i11) };
             Assert.True(sliceReader.ReadFile());
-            Assert.Equal(12345, sliceReader.StoredCRC32);
+            Assert.Equal(Crc32.HashToUInt32(Encoding.ASCII.GetBytes("SLICE" + "1.2.3" + i00 + i11)), sliceReader.StoredCRC32);
             Assert.Equal("SLICE", sliceReader.SliceType);
             Assert.Equal("1.2.3", sliceReader.Version);
             Assert.Equal(i00, Text(sliceReader.I00StreamReader));
