@@ -103,7 +103,7 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
         public bool ReadFile()
         {
             //read the file
-            StreamReader streamReader = new StreamReader(this.Filename);
+            using StreamReader streamReader = new StreamReader(this.Filename);
             string s = streamReader.ReadLine();
             _storedCRC32 = Int64.Parse(s);
             _slicetype = streamReader.ReadLine();

@@ -12,6 +12,7 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
         public const string ERROR_UNABLE_TO_READ_FW_IMAGE_FILE = "Unable to read firmware update image.Firmware UpdateError";
         public const string ERROR_UNABLE_TO_READ_BLOCK_SIZE = "Unable to query unit's update block size. Firmware UpdateError";
         public const string ERROR_UNKNOWN_DAS_TYPE = "UNKNOWN DAS TYPE";
+        public const string ERROR_NO_END_OF_FILE_RECORD = "Firmware update image has no end of file record. Firmware UpdateError";
 
         public delegate void ShowErrorDelegate(ICommunication comm, string message);
         public delegate void UpdateProgressDelegate(ICommunication comm, int progress);

@@ -68,7 +68,7 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
 
             char[] Mother_i00CharArray = new char[Mother_i00Length];
 
-            StreamReader streamReader = new StreamReader(this.Filename);
+            using StreamReader streamReader = new StreamReader(this.Filename);
             string s = string.Empty;
 
 

@@ -79,7 +79,7 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
                         break;
                     }
 
-                    if (s[0] != ':')
+                    if (s.Length == 0 || s[0] != ':')
                     {
                         FirmwareUpdate.UpdateProgress(comm, updateProgress, updateProgressEx, (int)((50d * imageNumber) + (50d * srd.BaseStream.Position / srd.BaseStream.Length)));
                         continue;
@@ -101,7 +101,7 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
                     switch (recordType)
                     {
                         case 0x00: // data record
-                            offset |= upper32Bits << 16;
+                            offset |= upper32Bits;
                             if (blockBaseAddress == 0)
                             {
                                 blockBaseAddress = offset;
@@ -195,6 +195,11 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
                                 progBlock.BlockCRC16 = crc16;
 
                                 progBlock.SyncExecute();
+                                if (progBlock.ResponseStatus != CommandPacketBase.CommandStatus.Success)
+                                {
+                                    FirmwareUpdate.ShowError(comm, showError, showErrorEx, string.Format("Firmware Update Error: {0}{1}Block address: 0x{2:X8}{3}Image: {4}{5}Error updating firmware", progBlock.StatusString, Environment.NewLine, blockBaseAddress, Environment.NewLine, imageNumber == 0 ? "lower" : "upper", Environment.NewLine));
+                                    return false;
+                                }
                                 if (1 == imageNumber)
                                 {
                                     try
@@ -208,6 +213,7 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
                                     catch { }
                                 }
                                 blockBaseAddress = 0;
+                                blockHasBeenInitialized = false;
                                 FirmwareUpdate.UpdateProgress(comm, updateProgress, updateProgressEx, (50 * imageNumber) + 50);
                             }
                             else
@@ -217,14 +223,21 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
                             break;
 
                         case 0x02: // extended segment address record
-                            upper32Bits = offset;
+                            upper32Bits = (data[0] << 8 | data[1]) << 4;
                             break;
 
                         case 0x04: // extended linear address record
-                            upper32Bits = (data[0] << 8 | data[1]);
+                            upper32Bits = (data[0] << 8 | data[1]) << 16;
                             break;
                     }
                     FirmwareUpdate.UpdateProgress(comm, updateProgress, updateProgressEx, (int)((50d * imageNumber) + (50d * srd.BaseStream.Position / srd.BaseStream.Length)));
+                }
+
+                // data after the last programmed block and no end of file record to program it
+                if (blockHasBeenInitialized)
+                {
+                    FirmwareUpdate.ShowError(comm, showError, showErrorEx, FirmwareUpdate.ERROR_NO_END_OF_FILE_RECORD);
+                    return false;
                 }
             }
 

@@ -87,6 +87,7 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
                     // Process one block per iteration
                     while (fileReader.BaseStream.Position < fileReader.BaseStream.Length)
                     {
+                        Array.Clear(block, 0, block.Length);
                         fileReader.Read(block, 0, BlockSize);
                         ProgramFirmwareUpdateBlock progBlock = new ProgramFirmwareUpdateBlock(comm)
                         {
@@ -126,7 +127,6 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
                             return false;
                         }
 
-                        imageNumber = imageNumber + (int)BlockSize;
                         blockBaseAddress += BlockSize;
                         double percent = 100.0d * ((double)fileReader.BaseStream.Position / (double)fileReader.BaseStream.Length);
                         FirmwareUpdate.UpdateProgress(comm, updateProgress, updateProgressEx, Convert.ToInt32(percent));

@@ -58,7 +58,7 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
                     break;
                 }
 
-                if (s[0] != ':')
+                if (s.Length == 0 || s[0] != ':')
                 {
                     continue;
                 }
@@ -118,6 +118,11 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
                             try
                             {
                                 progBlock.SyncExecute();
+                                if (progBlock.ResponseStatus != CommandPacketBase.CommandStatus.Success)
+                                {
+                                    FirmwareUpdate.ShowError(comm, showError, showErrorEx, string.Format("Firmware Update Error: {0}{1}Block address: 0x{2:X8}{3}Error updating firmware", progBlock.StatusString, Environment.NewLine, blockBaseAddress, Environment.NewLine));
+                                    return false;
+                                }
                                 fileCompletedLength += blockPosition;
                                 FirmwareUpdate.UpdateProgress(comm, updateProgress, updateProgressEx, (int)((float)fileCompletedLength / (float)fileTotalLength * 100.0f));
                             }
@@ -183,6 +188,11 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
                             progBlock.BlockCRC16 = crc16;
 
                             progBlock.SyncExecute();
+                            if (progBlock.ResponseStatus != CommandPacketBase.CommandStatus.Success)
+                            {
+                                FirmwareUpdate.ShowError(comm, showError, showErrorEx, string.Format("Firmware Update Error: {0}{1}Block address: 0x{2:X8}{3}Error updating firmware", progBlock.StatusString, Environment.NewLine, blockBaseAddress, Environment.NewLine));
+                                return false;
+                            }
                             try
                             {
                                 FirmwareUpdate.UpdateProgress(comm, updateProgress, updateProgressEx, 100);
@@ -212,6 +222,13 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
             }
 
             mother_srd.Close();
+
+            // data after the last programmed block and no end of file record to program it
+            if (blockHasBeenInitialized)
+            {
+                FirmwareUpdate.ShowError(comm, showError, showErrorEx, FirmwareUpdate.ERROR_NO_END_OF_FILE_RECORD);
+                return false;
+            }
 
             return true;
         }

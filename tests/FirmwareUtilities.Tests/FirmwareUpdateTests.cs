@@ -29,6 +29,19 @@ namespace FirmwareUtilities.Tests
             return SliceImage(i00, i11);
         }
 
+        /// <summary>
+        /// A SLICE PRO hex image of image at 0x00010000, in 32-byte records.
+        /// </summary>
+        private static string SliceProTestImage(byte[] image, bool endOfFileRecord)
+        {
+            string hex = Record(4, 0, new byte[] { 0x00, 0x01 });
+            for (int address = 0; address < image.Length; address += 32)
+            {
+                hex += Record(0, address, image.Skip(address).Take(32).ToArray());
+            }
+            return TempFile(endOfFileRecord ? hex + Record(1, 0, new byte[0]) : hex);
+        }
+
         private static ushort Crc(ushort crc, IEnumerable<byte> bytes)
         {
             foreach (byte b in bytes)
@@ -68,14 +81,8 @@ namespace FirmwareUtilities.Tests
         {
             CDCUSBSlice unit = new CDCUSBSlice();
             byte[] image = Bytes(544, 0);
-            string hex = Record(4, 0, new byte[] { 0x00, 0x01 });
-            for (int address = 0; address < image.Length; address += 32)
-            {
-                hex += Record(0, address, image.Skip(address).Take(32).ToArray());
-            }
-            hex += Record(1, 0, new byte[0]);
 
-            Assert.True(FirmwareUpdate.UpdateFirmware(unit, TempFile(hex), message => Assert.Fail(message), progress => { }));
+            Assert.True(FirmwareUpdate.UpdateFirmware(unit, SliceProTestImage(image, true), message => Assert.Fail(message), progress => { }));
 
             List<ProgramFirmwareUpdateBlock> blocks = Blocks(unit);
             Assert.Equal(new uint[] { 0x00010000, 0x00010200 }, blocks.Select(b => b.BlockBaseAddress));
@@ -161,6 +168,31 @@ namespace FirmwareUtilities.Tests
             Assert.StartsWith("Firmware Update Error: BlockCheckSumError", Assert.Single(errors));
             Assert.Contains("Block address: 0x00010000", errors[0]);
             Assert.Single(Blocks(unit));
+
+            // the last block, sent at the end of file record, and a SLICE PRO block before it too
+            foreach ((StandInUnit refusing, string image) in new (StandInUnit, string)[] { (new EthernetSlice(), SliceTestImage()), (new CDCUSBSlice(), SliceProTestImage(Bytes(32, 0), true)), (new CDCUSBSlice(), SliceProTestImage(Bytes(544, 0), true)) })
+            {
+                errors.Clear();
+                refusing.SetAnswer(typeof(ProgramFirmwareUpdateBlock), CommandPacketBase.CommandStatus.BlockCheckSumError);
+
+                Assert.False(FirmwareUpdate.UpdateFirmware(refusing, image, errors.Add, progress => { }));
+                Assert.StartsWith("Firmware Update Error: BlockCheckSumError", Assert.Single(errors));
+                Assert.Single(Blocks(refusing));
+                Assert.Empty(refusing.Commands.OfType<FinishFirmwareUpdate>());
+            }
+        }
+
+        [Fact]
+        public void HexImageWithoutEndOfFileRecordFailsTheUpdate()
+        {
+            foreach ((StandInUnit unit, string image) in new (StandInUnit, string)[] { (new EthernetSlice(), SliceImage(Record(0, 0x0000, A), "")), (new CDCUSBSlice(), SliceProTestImage(Bytes(32, 0), false)) })
+            {
+                List<string> errors = new List<string>();
+
+                Assert.False(FirmwareUpdate.UpdateFirmware(unit, image, errors.Add, progress => { }));
+                Assert.Equal(new[] { FirmwareUpdate.ERROR_NO_END_OF_FILE_RECORD }, errors);
+                Assert.Empty(unit.Commands.OfType<FinishFirmwareUpdate>());
+            }
         }
     }
 }

@@ -57,7 +57,7 @@ namespace FirmwareUtilities.TSR2
         public bool ReadFile()
         {
             //read the file
-            StreamReader streamReader = new StreamReader(this.Filename);
+            using StreamReader streamReader = new StreamReader(this.Filename);
             string s = string.Empty;
             int i = 0;
             for (; i <= 1; i++)
