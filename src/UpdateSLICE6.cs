@@ -47,7 +47,7 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
             firmwareImage.Filename = firmwareImageFilename;
             if (!firmwareImage.ReadFile(false))
             {
-                FirmwareUpdate.ShowError(comm, showError, showErrorEx, "Unable to read firmware update image.Firmware UpdateError");
+                FirmwareUpdate.ShowError(comm, showError, showErrorEx, FirmwareUpdate.ERROR_UNABLE_TO_READ_FW_IMAGE_FILE);
                 return false;
             }
 
@@ -56,7 +56,7 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
             query.SyncExecute();
             if (query.ResponseStatus != CommandPacketBase.CommandStatus.Success)
             {
-                FirmwareUpdate.ShowError(comm, showError, showErrorEx, "Unable to query unit's update block size. Firmware UpdateError");
+                FirmwareUpdate.ShowError(comm, showError, showErrorEx, FirmwareUpdate.ERROR_UNABLE_TO_READ_BLOCK_SIZE);
                 return false;
             }
 

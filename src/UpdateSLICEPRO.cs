@@ -28,7 +28,7 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
             firmwareImage.Filename = firmwareImageFilename;
             if (!firmwareImage.ReadFile(false))
             {
-                FirmwareUpdate.ShowError(comm, showError, showErrorEx, "Unable to read firmware update image.Firmware UpdateError");
+                FirmwareUpdate.ShowError(comm, showError, showErrorEx, FirmwareUpdate.ERROR_UNABLE_TO_READ_FW_IMAGE_FILE);
                 return false;
             }
 
