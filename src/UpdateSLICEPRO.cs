@@ -67,7 +67,7 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
                 byte[] bytes = HexEncoding.GetBytes(s.Substring(1), ref dummy);
                 int length = bytes[0];
                 int recordType = bytes[3];
-                int offset = (((int)bytes[1]) << 8) | ((int)bytes[2]);
+                int offset = (bytes[1] << 8) | bytes[2];
 
                 byte[] data = null;
                 if (length > 0)
@@ -82,7 +82,7 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
                         continue;
 
                     case 0x00: // data record
-                        offset |= (int)upper32Bits;
+                        offset |= upper32Bits;
                         if (blockBaseAddress == 0)
                         {
                             blockBaseAddress = offset;
