@@ -91,7 +91,7 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
             }
         }
         /// <summary>
-        /// The lower application EHEX file.
+        /// The lower application Intel HEX file.
         /// </summary>
         public string I00Filename
         {
@@ -115,7 +115,7 @@ namespace FirmwareUtilities.SLICE.FirmwareImageReaderWriter
             }
         }
         /// <summary>
-        /// The upper application EHEX file.
+        /// The upper application Intel HEX file.
         /// </summary>
         public string I11Filename
         {
